@@ -2,6 +2,10 @@ using System.Text.Json;
 
 namespace FenneVia.Core
 {
+    /// <summary>What a PIN redeem or recheck came to. Active is Ok under the name Settings shows
+    /// for a live donation; Empty is input with no letters or digits, never sent.</summary>
+    public enum DonorStatus { Ok, Inactive, InvalidPin, Limit, Invalid, Offline, Empty, Active = Ok }
+
     /// <summary>Donor rules: which qualities and how many user lists a non-donor gets,
     /// and how the server's answer to a PIN is applied.</summary>
     public static class Donor

@@ -52,7 +52,7 @@ namespace FenneVia.Core
             }
         }
 
-        /// <summary>Redeems what was typed and saves the result, or Invalid without asking.</summary>
+        /// <summary>Redeems what was typed and saves the result, or Empty without asking.</summary>
         public static async Task<DonorStatus> RedeemAsync(
             AppSettings settings, string typed,
             Func<string, string, CancellationToken, Task<string?>>? ask = null)
@@ -61,7 +61,7 @@ namespace FenneVia.Core
             // Input with no letters or digits never reaches the server.
             if (pin.Length == 0)
             {
-                return DonorStatus.Invalid;
+                return DonorStatus.Empty;
             }
             var state = settings.DonorState;
             var answer = await (ask ?? AskAsync)(pin, state.DesktopId, default).ConfigureAwait(false);

@@ -95,7 +95,7 @@ public static class PortugueseEdition
                 // a stored default of notes pictures becomes the other picture type
                 const string typeKey = "ptDefaultHimnoType";
                 if (settings.GetString(typeKey, "") == "NotesImgs")
-                    settings.SetString(typeKey, "TalraRexImgs");
+                    settings.SetString(typeKey, "AlternateImgs");
                 // Set last; an exception before it leaves the whole pass to run again at the next
                 // start.
                 settings.SetBool(PrefSwept, true);

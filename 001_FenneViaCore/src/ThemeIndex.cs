@@ -5,6 +5,11 @@ using System.Linq;
 namespace FenneVia.Core
 {
     /// <summary>
+    /// All spans the whole book, Range a span of numbers, Letter one letter A to Z.
+    /// </summary>
+    public enum IndexEntryKind { All, Range, Letter }
+
+    /// <summary>
     /// One line of the theme index: what the line reads, what it opens, and
     /// what kind of line it is.
     /// </summary>
