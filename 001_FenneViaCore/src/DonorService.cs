@@ -13,7 +13,7 @@ namespace FenneVia.Core
         /// HIMNARIO_API_URL, when set, replaces the default server. A trailing slash is trimmed so
         /// the method path joins with a single slash.
         /// </summary>
-        private static string ApiBase
+        internal static string ApiBase
         {
             get
             {
