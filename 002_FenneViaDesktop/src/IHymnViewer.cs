@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Input;
+
+namespace FenneVia.Desktop;
+
+/// <summary>A screen that shows one hymn in the main window (the text or the picture hymnals).</summary>
+public interface IHymnViewer
+{
+    /// <summary>The part that is projected.</summary>
+    FrameworkElement Stage { get; }
+
+    /// <summary>Lets go of timers, events and playback when the viewer leaves the window.</summary>
+    void Release();
+
+    void HandleKey(KeyEventArgs e);
+}
