@@ -68,6 +68,12 @@ public partial class MainWindow : Window
     public void OpenHymn(int number)
     {
         if (AppServices.Repository.Find(number) is not { } hymn) return;
+        switch (AppServices.Settings.DefaultHimnarioType)
+        {
+            case Globals.Alternativos or Globals.Notas:
+                Navigation.ShowViewer(new ImageViewer(hymn, AppServices.Settings.DefaultHimnarioType));
+                break;
+        }
     }
 
     internal void ShowViewer(IHymnViewer? viewer)
