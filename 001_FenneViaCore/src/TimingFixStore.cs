@@ -110,3 +110,32 @@ public sealed class TimingFixStore
         File.WriteAllText(_filePath, JsonSerializer.Serialize(Fixes, new JsonSerializerOptions { WriteIndented = true }));
     }
 }
+
+/// <summary>Why a word's new time was held back ("timing_held_*", "timing_no_room").</summary>
+public enum TimingHold { None, AfterWord, BeforeWord, AtZero, NoRoom }
+
+/// <summary>The time a word ends up with, and what held it, if anything.</summary>
+public readonly record struct TimingMove(double Time, TimingHold Hold);
+
+/// <summary>
+/// The order word times must keep: each word after the one before it (the first after 0) and
+/// before the one after it, by at least <see cref="Gap"/>, so the karaoke never runs backwards.
+/// </summary>
+public static class TimingRules
+{
+    public const double Gap = 0.01;
+
+    /// <summary>The time the word at index can take when wanted there: the wanted time rounded to a
+    /// hundredth, or the nearest time its neighbours leave it; when they leave it no other place it
+    /// keeps its time.</summary>
+    public static TimingMove Place(IReadOnlyList<double> times, int index, double wanted)
+    {
+        double low = index > 0 ? Math.Round(times[index - 1] + Gap, 2) : 0;
+        double high = index < times.Count - 1 ? Math.Round(times[index + 1] - Gap, 2) : double.MaxValue;
+        if (low >= high) return new TimingMove(times[index], TimingHold.NoRoom);
+        var time = Math.Round(wanted, 2);
+        if (time < low) return new TimingMove(low, index > 0 ? TimingHold.AfterWord : TimingHold.AtZero);
+        if (time > high) return new TimingMove(high, TimingHold.BeforeWord);
+        return new TimingMove(time, TimingHold.None);
+    }
+}

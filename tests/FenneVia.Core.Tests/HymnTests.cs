@@ -257,3 +257,28 @@ public class TimingSendTests
         Assert.Contains("kind=checked", server.Requests[0].Body);
     }
 }
+
+public class TimingRulesTests
+{
+    private static readonly double[] Times = [1.0, 2.0, 2.02, 3.0];
+
+    [Fact]
+    public void AWordMovesFreelyBetweenItsNeighbours() =>
+        Assert.Equal(new TimingMove(1.3, TimingHold.None), TimingRules.Place(Times, 0, 1.0 + 0.25 + 0.05));
+
+    [Theory]
+    [InlineData(0, -0.25, 0.0, TimingHold.AtZero)]
+    [InlineData(1, 0.5, 1.01, TimingHold.AfterWord)]
+    [InlineData(2, 3.25, 2.99, TimingHold.BeforeWord)]
+    [InlineData(3, 1.0, 2.03, TimingHold.AfterWord)]
+    public void AWordIsHeldBackByWhatLiesBeyondIt(int index, double wanted, double time, TimingHold hold) =>
+        Assert.Equal(new TimingMove(time, hold), TimingRules.Place(Times, index, wanted));
+
+    [Fact]
+    public void AWordWithNoRoomKeepsItsTime()
+    {
+        double[] tight = [1.0, 1.01, 1.02];
+        Assert.Equal(new TimingMove(1.01, TimingHold.NoRoom), TimingRules.Place(tight, 1, 1.2));
+        Assert.Equal(new TimingMove(7.5, TimingHold.None), TimingRules.Place(Times, 3, 7.5));
+    }
+}
