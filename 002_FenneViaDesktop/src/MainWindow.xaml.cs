@@ -73,6 +73,16 @@ public partial class MainWindow : Window
             case Globals.Alternativos or Globals.Notas:
                 Navigation.ShowViewer(new ImageViewer(hymn, AppServices.Settings.DefaultHimnarioType));
                 break;
+            default:
+                Himno full;
+                try { full = AppServices.Repository.LoadFull(hymn); }
+                catch (Exception)
+                {
+                    this.Info("FenneVia", Strings.T("loading_hymn_problem"));
+                    return;
+                }
+                Navigation.ShowViewer(new TextViewer(full));
+                break;
         }
     }
 
@@ -81,6 +91,7 @@ public partial class MainWindow : Window
         _viewer?.Release();
         _viewer = viewer;
         ViewerHost.Content = viewer;
+        Projector.Follow(viewer);
         StartScreen.Visibility = viewer is null ? Visibility.Visible : Visibility.Collapsed;
         if (viewer is not null) return;
         SetFullScreen(false);

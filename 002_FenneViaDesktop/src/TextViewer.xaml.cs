@@ -1734,8 +1734,8 @@ public partial class TextViewer : UserControl, IHymnViewer
         RefreshFavoriteAndPlaylist();
     }
 
-    private void MenuShare_Click(object sender, RoutedEventArgs e) => Sharing.Share(_hymn, copyInstead: false, Toast);
-    private void MenuCopyLink_Click(object sender, RoutedEventArgs e) => Sharing.Share(_hymn, copyInstead: true, Toast);
+    private void MenuShare_Click(object sender, RoutedEventArgs e) => Sharing.Share(_hymn, linkOnly: false, Toast);
+    private void MenuCopyLink_Click(object sender, RoutedEventArgs e) => Sharing.Share(_hymn, linkOnly: true, Toast);
 
     /// <summary>Opens the timing correction on the stanza on screen (the first word in the whole-hymn
     /// mode), after stopping playback; reloads the timings when they were changed.</summary>
