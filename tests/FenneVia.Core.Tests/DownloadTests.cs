@@ -23,7 +23,6 @@ public class DownloadTests
 
         Assert.Equal(bytes, File.ReadAllBytes(target));
         Assert.False(File.Exists(target + ".temp"));
-        await Task.Delay(50);
         Assert.Contains(1.0, progress.Values);
         Assert.Contains(progress.Values, v => v > 0 && v < 1);
     }
