@@ -60,6 +60,7 @@ namespace FenneVia.Core
             var version = files.VersionOf(hymn);
             var audioType = settings.DefaultAudioType;
             var words = HymnTimings.WordsOf(hymn.Estrofas);
+            var track = AudioTrack.For(hymn, files.Language, audioType, files);
             return new TimingCorrectionSpec
             {
                 Hymnal = settings.ListsScope,
@@ -72,8 +73,8 @@ namespace FenneVia.Core
                 ShippedWords = repo.GetTimesText(hymn, corrected: false),
                 StartWord = Math.Clamp(firstLabel - 1, 0, Math.Max(0, words.Count - 1)),
                 AudioHq = ServerPaths.AudioStreamUrl(files.Language, audioType, hymn, version),
-                AudioRemote = AudioTrack.For(hymn, files.Language, audioType, files).RemoteUrl ?? "",
-                AudioFallback = files.StoredAudioPath(hymn, audioType, version) ?? "",
+                AudioRemote = track.RemoteUrl ?? "",
+                AudioFallback = track.LocalPath ?? "",
             };
         }
 
