@@ -17,6 +17,7 @@ public partial class App : Application
 
     protected override void OnStartup(StartupEventArgs e)
     {
+        UpdateService.RunHooks();
         base.OnStartup(e);
         DispatcherUnhandledException += OnUnhandledException;
 
@@ -82,6 +83,8 @@ public partial class App : Application
     {
         var previous = _mainWindow;
         _mainWindow = new MainWindow();
+        // Closing the window the user sees ends the program; one replaced below does not.
+        _mainWindow.Closed += (sender, _) => { if (sender == _mainWindow) ShutdownApp(); };
         // The new window is shown before the old one closes, so the app never drops to zero open
         // windows and shut down.
         MainWindow = _mainWindow;

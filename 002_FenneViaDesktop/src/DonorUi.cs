@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -32,7 +33,8 @@ public static class DonorUi
     public static string Mark(string text, bool locked) => locked ? "🔒 " + text : text;
 
     /// <summary>True for a donor. Anyone else is told the feature is for donors and may go to the
-    /// donor card in Settings; the answer is then false.</summary>
+    /// donor card in Settings; the answer is then false. A dialog that asks closes first, and a
+    /// Settings page already open brings its own donor card forward.</summary>
     public static bool Require(Window? owner, string featureKey)
     {
         if (IsDonor) return true;
@@ -40,7 +42,10 @@ public static class DonorUi
         var answer = owner is null
             ? MessageBox.Show(message, Strings.T("donor_needed_title"), MessageBoxButton.OKCancel, MessageBoxImage.Information)
             : MessageBox.Show(owner, message, Strings.T("donor_needed_title"), MessageBoxButton.OKCancel, MessageBoxImage.Information);
-        if (answer == MessageBoxResult.OK) Navigation.OpenSettings(true);
+        if (answer != MessageBoxResult.OK) return false;
+        if (owner is not null && owner != Navigation.Main) owner.Close();
+        if (Navigation.Main?.PageHost.Children.OfType<SettingsPage>().FirstOrDefault() is { } open) open.FocusDonorCard();
+        else Navigation.OpenSettings(true);
         return false;
     }
 

@@ -99,11 +99,19 @@ public partial class MainWindow : Window
         HymnList.Open("");
     }
 
-    internal void AddPage(AppPage page) => PageHost.Children.Add(page);
+    /// <summary>The page hides the screen beneath with the window's background, and that screen
+    /// takes neither clicks nor keys while covered; the viewer keeps drawing for the projector.</summary>
+    internal void AddPage(AppPage page)
+    {
+        page.SetResourceReference(BackgroundProperty, SystemColors.WindowBrushKey);
+        PageHost.Children.Add(page);
+        StartScreen.IsEnabled = ViewerHost.IsEnabled = false;
+    }
 
     public void RemovePage(AppPage page)
     {
         PageHost.Children.Remove(page);
+        StartScreen.IsEnabled = ViewerHost.IsEnabled = !ViewerInBackground;
         // The keyboard goes back to the viewer once no page covers it.
         if (!ViewerInBackground) (_viewer as UIElement)?.Focus();
     }

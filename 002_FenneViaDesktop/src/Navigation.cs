@@ -26,12 +26,13 @@ public static class Navigation
     }
 
     /// <summary>Opens Settings, at the donor card when asked. A language change rebuilds the main
-    /// window once Settings has closed.</summary>
+    /// window once Settings has closed, unless the user closed that window and the program is ending.</summary>
     public static void OpenSettings(bool focusDonor)
     {
         var page = new SettingsPage(focusDonor);
+        var main = Main;
         ShowPage(page);
-        if (!page.NeedsMainWindowReload) return;
+        if (!page.NeedsMainWindowReload || main is not { IsVisible: true }) return;
         App.ApplyLanguageFromSettings();
         App.Current.OpenMainWindow(null);
     }

@@ -71,14 +71,17 @@ public sealed class UpdateCoordinator
 
 public static class UpdateService
 {
-    public static UpdateCoordinator Coordinator { get; } = new();
+    private static UpdateCoordinator? _coordinator;
 
-    /// <summary>Runs Velopack's install hooks, then checks for updates in the background.</summary>
-    public static void Start()
-    {
-        VelopackApp.Build().Run();
-        _ = Coordinator.CheckAsync(manual: false);
-    }
+    /// <summary>Built on first use, never before RunHooks: Velopack's UpdateManager needs the hooks run.</summary>
+    public static UpdateCoordinator Coordinator => _coordinator ??= new();
+
+    /// <summary>Runs Velopack's install and uninstall hooks, which may end the process; it comes
+    /// before anything else, the Coordinator included.</summary>
+    public static void RunHooks() => VelopackApp.Build().Run();
+
+    /// <summary>Checks for updates in the background.</summary>
+    public static void Start() => _ = Coordinator.CheckAsync(manual: false);
 
     public static void OnAppExit() => Coordinator.InstallOnExit();
 }
