@@ -17,7 +17,8 @@ namespace FenneVia.Core
         /// <summary>The alternate versions; the base version "" is not listed.</summary>
         public List<HymnVersion> Versions { get; set; } = new();
         public List<string> Estrofas { get; set; } = new();
-        /// <summary>0-based place in the list, set by the repository: Find(Index + 1) is the next hymn.</summary>
+        /// <summary>0-based place in the list, set by the repository. The list is numbered from 1 in
+        /// order, so Find(Index + 1) is this same hymn: the viewer finds a playing track's hymn so.</summary>
         public int Index { get; set; }
 
         public int Number => int.TryParse(NumeroHimno, out var n) ? n : 0;

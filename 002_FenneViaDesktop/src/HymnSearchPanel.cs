@@ -119,8 +119,8 @@ public sealed class HymnSearchPanel : UserControl
         Chosen?.Invoke(hymn);
     }
 
-    /// <summary>The text a plain digit or letter key starts a search with; null for any other key
-    /// or when a modifier is held.</summary>
+    /// <summary>The text a plain digit key starts a search with (a hymn number); null for any other
+    /// key, letters included, or when a modifier is held.</summary>
     public static string? SearchKey(KeyEventArgs e)
     {
         if (Keyboard.Modifiers != ModifierKeys.None) return null;
@@ -128,7 +128,6 @@ public sealed class HymnSearchPanel : UserControl
         {
             >= Key.D0 and <= Key.D9 => ((char)('0' + (e.Key - Key.D0))).ToString(),
             >= Key.NumPad0 and <= Key.NumPad9 => ((char)('0' + (e.Key - Key.NumPad0))).ToString(),
-            >= Key.A and <= Key.Z => ((char)('a' + (e.Key - Key.A))).ToString(),
             _ => null,
         };
     }

@@ -9,7 +9,8 @@ public interface IHymnViewer
     /// <summary>The part that is projected.</summary>
     FrameworkElement Stage { get; }
 
-    /// <summary>Lets go of timers, events and playback when the viewer leaves the window.</summary>
+    /// <summary>Lets go of timers and events when the viewer leaves the window; music that plays
+    /// goes on playing.</summary>
     void Release();
 
     void HandleKey(KeyEventArgs e);

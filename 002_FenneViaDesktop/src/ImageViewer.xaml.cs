@@ -15,7 +15,7 @@ namespace FenneVia.Desktop;
 
 /// <summary>
 /// The slides (AlternateImgs) and sheet-music (NotesImgs) hymnals: the pictures of the hymn's chosen
-/// version, one page at a time, from disk when downloaded and otherwise from the server at the
+/// version (sheet music: the base), one page at a time, from disk when downloaded and otherwise from the server at the
 /// quality the settings and donor rules allow.
 /// </summary>
 public partial class ImageViewer : UserControl, IHymnViewer
@@ -46,7 +46,8 @@ public partial class ImageViewer : UserControl, IHymnViewer
         _back = PageB;
         var settings = AppServices.Settings;
         var files = AppServices.Files;
-        var version = files.VersionOf(hymn);
+        // Sheet music exists for the base version only.
+        var version = type == Globals.Notas ? "" : files.VersionOf(hymn);
         _sources = files.ImagePaths(hymn, type, version);
         _local = _sources.Count > 0;
         if (!_local)

@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         if (!ViewerInBackground) (_viewer as UIElement)?.Focus();
     }
 
-    /// <summary>Keys that reach the window outside the viewer: a digit or letter starts a search on
+    /// <summary>Keys that reach the window outside the viewer: a digit starts a search on
     /// the start screen; with a viewer shown they go to it.</summary>
     private void Window_KeyDown(object sender, KeyEventArgs e)
     {
