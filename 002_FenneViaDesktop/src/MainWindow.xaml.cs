@@ -99,21 +99,28 @@ public partial class MainWindow : Window
         HymnList.Open("");
     }
 
-    /// <summary>The page hides the screen beneath with the window's background, and that screen
-    /// takes neither clicks nor keys while covered; the viewer keeps drawing for the projector.</summary>
+    /// <summary>The page hides what lies beneath with the window's background.</summary>
     internal void AddPage(AppPage page)
     {
         page.SetResourceReference(BackgroundProperty, SystemColors.WindowBrushKey);
         PageHost.Children.Add(page);
-        StartScreen.IsEnabled = ViewerHost.IsEnabled = false;
+        EnableTopOnly();
     }
 
     public void RemovePage(AppPage page)
     {
         PageHost.Children.Remove(page);
-        StartScreen.IsEnabled = ViewerHost.IsEnabled = !ViewerInBackground;
+        EnableTopOnly();
         // The keyboard goes back to the viewer once no page covers it.
         if (!ViewerInBackground) (_viewer as UIElement)?.Focus();
+    }
+
+    /// <summary>Only the top page, or the screen when no page covers it, takes clicks and keys; what
+    /// lies beneath keeps drawing, so the projector still shows the viewer's Stage.</summary>
+    private void EnableTopOnly()
+    {
+        StartScreen.IsEnabled = ViewerHost.IsEnabled = !ViewerInBackground;
+        for (var i = 0; i < PageHost.Children.Count; i++) PageHost.Children[i].IsEnabled = i == PageHost.Children.Count - 1;
     }
 
     /// <summary>Keys that reach the window outside the viewer: a digit starts a search on
