@@ -15,8 +15,8 @@ namespace FenneVia.Desktop;
 
 /// <summary>
 /// The slides (AlternateImgs) and sheet-music (NotesImgs) hymnals: the pictures of the hymn's chosen
-/// version (sheet music: the base), one page at a time, from disk when downloaded and otherwise from the server at the
-/// quality the settings and donor rules allow.
+/// version (sheet music: the base), one page at a time, from disk when downloaded and otherwise from
+/// the server at the quality the settings and donor rules allow.
 /// </summary>
 public partial class ImageViewer : UserControl, IHymnViewer
 {

@@ -20,7 +20,7 @@ public static class SeekBars
         // event handled, hence handledEventsToo.
         slider.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler((_, e) =>
         {
-            for (var element = e.OriginalSource as System.Windows.DependencyObject; element is not null && element != slider;
+            for (var element = e.OriginalSource as DependencyObject; element is not null && element != slider;
                  element = VisualTreeHelper.GetParent(element))
                 if (element is Thumb) return;
             seek(slider.Value);
