@@ -802,8 +802,9 @@ public partial class TextViewer : UserControl, IHymnViewer
             if (rect.IsEmpty)
                 return;
             // The word is brought to one third of the viewport from the top, so the upcoming lines
-            // stay visible below it.
-            double target = VerticalScroller.VerticalOffset + rect.Top - VerticalScroller.ViewportHeight / 3;
+            // stay visible below it. The rect is in the text's own coordinates, which are already
+            // the scroller's content coordinates.
+            double target = rect.Top - VerticalScroller.ViewportHeight / 3;
             VerticalScroller.ScrollToVerticalOffset(Math.Max(0, target));
         }
         catch (Exception)

@@ -840,8 +840,9 @@ public partial class TextViewer : UserControl, IHymnViewer
             Rect rect = _verticalWordRuns[word].ContentStart.GetCharacterRect(LogicalDirection.Forward);
             if (rect.IsEmpty) return;
             // This scrolls so the word sits one third of the way down the viewport. With a
-            // viewport of 900 px, the word ends up 300 px from the top.
-            double y = VerticalScroller.VerticalOffset + rect.Top - VerticalScroller.ViewportHeight / 3.0;
+            // viewport of 900 px, the word ends up 300 px from the top. The rect is in the text's
+            // own coordinates, which are already the scroller's content coordinates.
+            double y = rect.Top - VerticalScroller.ViewportHeight / 3.0;
             VerticalScroller.ScrollToVerticalOffset(Math.Max(0, y));
         }
         catch (Exception)
