@@ -66,7 +66,7 @@ public sealed class AppSettings
             {
                 // Non-string JSON values are kept as their raw text, so a number 50 becomes "50"
                 // and true becomes "true". GetInt and GetBool can parse both.
-                var doc = JsonDocument.Parse(File.ReadAllText(filePath));
+                using var doc = JsonDocument.Parse(File.ReadAllText(filePath));
                 foreach (var prop in doc.RootElement.EnumerateObject())
                     values[prop.Name] = prop.Value.ValueKind == JsonValueKind.String
                         ? prop.Value.GetString() ?? ""

@@ -143,7 +143,7 @@ namespace FenneVia.Core
             }));
             groups.Add(new IndexGroup("Dios el Padre", new IndexEntry[]
             {
-                Theme("Amor y fidelidad de Dios", "53 - 54"),
+                Theme("Amor y fidelidad de Dios", "53 - 59"),
                 Theme("Majestad y poder de Dios", "60 - 77"),
             }));
             groups.Add(new IndexGroup("Jesucristo", new IndexEntry[]
@@ -213,7 +213,7 @@ namespace FenneVia.Core
             // The English ranges run up to 695, the default count for "en" in NumericEntries.
             groups.Add(new IndexGroup("Worship", new IndexEntry[]
             {
-                Theme("Adoration and Praise", "1 - 31"),
+                Theme("Adoration and Praise", "1 - 38"),
                 Theme("Morning Worship", "39 - 45"),
                 Theme("Evening Worship", "46 - 58"),
                 Theme("Opening Worship", "59 - 63"),
