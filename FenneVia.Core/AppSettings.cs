@@ -262,7 +262,7 @@ public sealed class AppSettings
     // ------------------------------------------------ text / background state
 
     /// <summary>Current slide font size, clamped 20–150; default 50.</summary>
-    public int TextSize { get => Math.Clamp(GetInt("DefaultTextSize", 50), 20, 150); set => SetInt("DefaultTextSize", Math.Clamp(value, 20, 150)); }
+    public int TextSize { get => Math.Clamp(GetInt("DefaultTextSize", Globals.DefaultTextSize), Globals.MinTextSize, Globals.MaxTextSize); set => SetInt("DefaultTextSize", Math.Clamp(value, Globals.MinTextSize, Globals.MaxTextSize)); }
 
     /// <summary>Auto-fit each hymn's text size to the projection surface,
     /// resolved from the saved flag and the saved text size.</summary>
@@ -442,7 +442,7 @@ public sealed class AppSettings
     // --------------------------------------------------------------- Easy mode
 
     /// <summary>Reset the live look to the classic style: dark-gray text, white
-    /// backdrop, blue kareoke, no shadow, fixed 23pt size.</summary>
+    /// backdrop, blue karaoke, no shadow, fixed 23pt size.</summary>
     public void ApplyEasyMode()
     {
         // Each assignment saves on its own. The colors go to the current Language's keys, so other
@@ -452,12 +452,12 @@ public sealed class AppSettings
         DefaultBackgroundType = "Color";
         KaraokeColor = 0xFF0000FF;
         ActiveTextShadow = false;
-        TextSize = 23;
+        TextSize = Globals.EasyTextSize;
         DefaultReadMode = "Vertical";
     }
 
     /// <summary>Immersive preset: white text with shadow over the image
-    /// backdrop, yellow kareoke, black border, size 70 with auto-fit.</summary>
+    /// backdrop, yellow karaoke, black border, size 70 with auto-fit.</summary>
     public void ApplyImmersiveMode()
     {
         // BackgroundColor is left as it was, and only the TextFit flag is stored. Its effective
@@ -467,7 +467,7 @@ public sealed class AppSettings
         KaraokeColor = 0xFFFFFF00;
         BorderColor = 0xFF000000;
         ActiveTextShadow = true;
-        TextSize = 70;
+        TextSize = Globals.ImmersiveTextSize;
         TextFit = true;
         DefaultReadMode = "Horizontal";
     }

@@ -77,8 +77,8 @@ public static class ProjectorStanzas
             {
                 // An unpaired line gets its own screen first, so line order is kept.
                 if (pending is not null) { screens.Add(new List<string> { pending }); pending = null; }
-                for (int i = 0; i < parts.Count; i += 2)
-                    screens.Add(parts.Skip(i).Take(2).ToList());
+                for (int i = 0; i < parts.Count; i += MaxLines)
+                    screens.Add(parts.Skip(i).Take(MaxLines).ToList());
             }
             else if (pending is null)
             {

@@ -23,7 +23,7 @@ namespace FenneVia.Core
             if (storedFit != null) return storedFit.Value;
             if (storedSize != null)
             {
-                return storedSize == 23 || storedSize == 50 || storedSize == 70;
+                return storedSize == Globals.EasyTextSize || storedSize == Globals.DefaultTextSize || storedSize == Globals.ImmersiveTextSize;
             }
             return true;
         }
