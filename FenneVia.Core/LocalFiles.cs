@@ -20,7 +20,7 @@ public sealed class LocalFiles(AppSettings settings)
     /// <summary>
     /// A null version falls back to the version the settings choose.
     /// </summary>
-    private string FileName(Himno him, string version) => him.FileName(version ?? VersionOf(him));
+    private string FileName(Himno him, string? version) => him.FileName(version ?? VersionOf(him));
 
     /// <summary>
     /// Spanish low-quality audio is stored as .lite.mp3; everything else as .mp3.
@@ -34,7 +34,7 @@ public sealed class LocalFiles(AppSettings settings)
     public string TypeFolder(string type) => Path.Combine(_settings.GetStorageRoot(type), DownloadDir, Language + type);
 
     public string AudioPath(Himno him, string audioType, string? version = null)
-        => Path.Combine(TypeFolder(audioType), FileName(him, version!) + AudioExtension(Language, _settings.GetQuality(audioType)));
+        => Path.Combine(TypeFolder(audioType), FileName(him, version) + AudioExtension(Language, _settings.GetQuality(audioType)));
 
     /// <summary>The audio quality streamed for the given audio type.</summary>
     public string StreamQuality(string audioType) => Donor.StreamAudioQuality(audioType, Language, _settings.IsDonor);
@@ -49,7 +49,7 @@ public sealed class LocalFiles(AppSettings settings)
         // The fallback order is HQ, then LQ; the first file found wins.
         foreach (var quality in new[] { "HQ", "LQ" })
         {
-            var p = Path.Combine(TypeFolder(audioType), FileName(him, version!) + AudioExtension(Language, quality));
+            var p = Path.Combine(TypeFolder(audioType), FileName(him, version) + AudioExtension(Language, quality));
             if (File.Exists(p)) return p;
         }
         return null;
@@ -64,7 +64,7 @@ public sealed class LocalFiles(AppSettings settings)
             var temp = path + ".temp";
             if (File.Exists(temp)) File.Delete(temp);
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // best effort
         }
@@ -72,7 +72,7 @@ public sealed class LocalFiles(AppSettings settings)
     }
 
     public string ImageFolder(Himno him, string type, string? version = null)
-        => Path.Combine(TypeFolder(type), FileName(him, version!));
+        => Path.Combine(TypeFolder(type), FileName(him, version));
 
     /// <summary>The picture files in order, or empty when any is missing (a partial download is not usable).</summary>
     public List<string> ImagePaths(Himno him, string type, string? version = null)
@@ -137,7 +137,7 @@ public sealed class LocalFiles(AppSettings settings)
                     break;
             }
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // leave it; the next download overwrites
         }
@@ -160,12 +160,12 @@ public static class ServerPaths
     private const string Server = "https://tallania.com";
 
     public static string Resources(string language)
-        => Server + "/TalrarexApi/AppsResources/" + "HAP" + "/" + PortugueseEdition.RemoteFolderFor(language);
+        => Server + "/TalrarexApi/AppsResources/HAP/" + PortugueseEdition.RemoteFolderFor(language);
 
     /// <summary>The stream URL: the HQ file directly, any other quality as its download URL.</summary>
     public static string AudioStreamUrl(string language, string audioType, Himno him, string version, string quality = "HQ")
         => quality == "HQ"
-            ? $"{Resources(language)}/{audioType}/{"HQ"}/{him.FileName(version)}.mp3"
+            ? $"{Resources(language)}/{audioType}/HQ/{him.FileName(version)}.mp3"
             : AudioDownloadUrl(language, audioType, quality, him, version);
 
     /// <summary>
@@ -176,11 +176,11 @@ public static class ServerPaths
 
     /// <summary>One slide picture; numbering starts at 1.</summary>
     public static string SlideUrl(string language, string quality, Himno him, string version, int slideNumber)
-        => $"{Resources(language)}/{"AlternateImgs"}/{quality}/{him.FileName(version)}/{slideNumber:00}.jpg";
+        => $"{Resources(language)}/AlternateImgs/{quality}/{him.FileName(version)}/{slideNumber:00}.jpg";
 
     /// <summary>One notes page.</summary>
     public static string NotesPageUrl(string language, string quality, string page)
-        => $"{Resources(language)}/{"NotesImgs"}/{quality}/{page}.jpg";
+        => $"{Resources(language)}/NotesImgs/{quality}/{page}.jpg";
 
     /// <summary>The address of each picture an image-type download should produce.</summary>
     public static List<string> ImageUrls(string language, string quality, Himno him, string type, string version)
@@ -201,7 +201,7 @@ public static class ServerPaths
     {
         // Null or empty gives an empty string.
         if (string.IsNullOrEmpty(url)) return "";
-        var i = url.IndexOf("/TalrarexApi/", System.StringComparison.Ordinal);
+        var i = url.IndexOf("/TalrarexApi/", StringComparison.Ordinal);
         // Keeps the path from "/TalrarexApi/" onward. For example,
         // ".../TalrarexApi/AppsResources/es/x.jpg" becomes Server +
         // "/TalrarexApi/AppsResources/es/x.jpg".
