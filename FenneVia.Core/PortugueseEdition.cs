@@ -46,17 +46,16 @@ public static class PortugueseEdition
     /// </summary>
     public static List<string> OldDownloadFolders(AppSettings settings, string defaultDataDir)
     {
-        var pt = OldScope;
         var roots = new List<string>();
         // Roots are compared ignoring case, so the same folder is not listed twice. Blank
         // preference values are skipped.
         AddRoot(defaultDataDir);
-        foreach (var type in (string[])["Cantado", "AlternateImgs", "NotesImgs"])
-            AddRoot(settings.GetString(pt + Globals.StoragePrefFor(type), ""));
+        foreach (var type in new[] { "Cantado", "AlternateImgs", "NotesImgs" })
+            AddRoot(settings.GetString(OldScope + Globals.StoragePrefFor(type), ""));
         var folders = new List<string>();
         foreach (var root in roots)
-            foreach (var type in (string[])["Cantado", "AlternateImgs", "NotesImgs"])
-                folders.Add(Path.Combine(root, LocalFiles.DownloadDir, pt + type));
+            foreach (var type in new[] { "Cantado", "AlternateImgs", "NotesImgs" })
+                folders.Add(Path.Combine(root, LocalFiles.DownloadDir, OldScope + type));
         return folders;
 
         void AddRoot(string root)
