@@ -58,43 +58,44 @@ namespace FenneVia.Core
         /// </summary>
         private static List<IndexEntry> NumericEntries(string language, int hymnCount)
         {
-            // rserie is the last hymn number. Pages that start below rrepite span exactly 50
-            // hymns, and the page that starts at or above rrepite runs to rserie.
-            int rserie, rrepite;
+            // lastHymn is the last hymn number. Pages that start below lastPageAfter span exactly
+            // 50 hymns, and the page that starts at or above lastPageAfter runs to lastHymn.
+            int lastHymn, lastPageAfter;
             switch (language)
             {
                 case "en":
-                    (rserie, rrepite) = (695, 650);
+                    (lastHymn, lastPageAfter) = (695, 650);
                     break;
                 case "pt":
-                    (rserie, rrepite) = (600, 550);
+                    (lastHymn, lastPageAfter) = (600, 550);
                     break;
                 // The default branch covers Spanish and any unrecognised language alike.
                 default:
-                    (rserie, rrepite) = (613, 600);
+                    (lastHymn, lastPageAfter) = (613, 600);
                     break;
             }
             // A zero or negative hymnCount keeps the language's counts.
             if (hymnCount > 0)
             {
-                rserie = hymnCount;
-                // rrepite is the start of the last page minus one. For example, 613 gives 612 / 50
-                // * 50 = 600, so the last page is "601 - 613". A count of 600 gives 550, so the
-                // last page is "551 - 600". A count of 1 gives 0, so the only page is "1 - 1".
-                rrepite = (hymnCount - 1) / 50 * 50;
+                lastHymn = hymnCount;
+                // lastPageAfter is the start of the last page minus one. For example, 613 gives
+                // 612 / 50 * 50 = 600, so the last page is "601 - 613". A count of 600 gives 550,
+                // so the last page is "551 - 600". A count of 1 gives 0, so the only page is
+                // "1 - 1".
+                lastPageAfter = (hymnCount - 1) / 50 * 50;
             }
             var entries = new List<IndexEntry>
             {
-                new IndexEntry(Strings.T("todos_label"), "1 - " + rserie, IndexEntryKind.All),
+                new IndexEntry(Strings.T("todos_label"), "1 - " + lastHymn, IndexEntryKind.All),
             };
-            // Pages start at 1, 51, 101 and so on, up to the last start not past rserie. With the
+            // Pages start at 1, 51, 101 and so on, up to the last start not past lastHymn. With the
             // defaults for "en", the last two pages are "601 - 650" and "651 - 695".
-            for (var serie1 = 1; serie1 <= rserie; serie1 += 50)
+            for (var pageStart = 1; pageStart <= lastHymn; pageStart += 50)
             {
-                var serie2 = serie1 < rrepite ? serie1 + 49 : rserie;
+                var pageEnd = pageStart < lastPageAfter ? pageStart + 49 : lastHymn;
                 // The label and the range are the same spaced text. ParseRange still reads it
                 // because it trims each side of the hyphen.
-                var range = serie1 + " - " + serie2;
+                var range = pageStart + " - " + pageEnd;
                 entries.Add(new IndexEntry(range, range, IndexEntryKind.Range));
             }
             return entries;
