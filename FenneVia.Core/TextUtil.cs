@@ -11,7 +11,7 @@ namespace FenneVia.Core
     public static class TextUtil
     {
         /// <summary>
-        /// Port of PrepareStringForSearch: lowercase, decompose accents, and
+        /// Lowercase, decompose accents, and
         /// keep only a-z and 0-9.
         /// </summary>
         public static string PrepareStringForSearch(string str)
@@ -40,7 +40,7 @@ namespace FenneVia.Core
         }
 
         /// <summary>
-        /// Port of ParseRange: "12-45" becomes (12, 45), clamped to [1, listSize]
+        /// "12-45" becomes (12, 45), clamped to [1, listSize]
         /// and swapped if reversed. Returns null when the text is not such a
         /// range or lies wholly outside the list.
         /// </summary>
@@ -61,7 +61,7 @@ namespace FenneVia.Core
         }
 
         /// <summary>
-        /// Port of GetDurationString: truncates milliseconds to whole seconds and
+        /// Truncates milliseconds to whole seconds and
         /// renders mm:ss.
         /// </summary>
         public static string FormatDuration(double milliseconds)
