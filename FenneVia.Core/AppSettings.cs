@@ -158,30 +158,30 @@ public sealed class AppSettings
     }
 
     // The language's config key, e.g. "es"+"Text" -> "esText".
-    private string L(string key) => Language + key;
+    private string LanguageKey(string key) => Language + key;
 
     /// <summary>Settings namespace for the lists of the current language —
     /// <see cref="PortugueseEdition"/>.</summary>
     public string ListsScope => PortugueseEdition.ListsScopeFor(Language);
     /// <summary>
     /// Lists and hymn versions are keyed by ListsScope, not Language. They follow
-    /// PortugueseEdition's grouping, while L-keyed settings follow the exact language.
+    /// PortugueseEdition's grouping, while LanguageKey settings follow the exact language.
     /// </summary>
-    private string N(string key) => ListsScope + key;
+    private string ScopeKey(string key) => ListsScope + key;
 
     // ------------------------------------------------- lists / favorites / playlist
 
-    public string UserListsJson { get => GetString(N("UserLists"), ""); set => SetString(N("UserLists"), value); }
-    public string FavoritesCsv { get => GetString(N("FavoritesCSV"), ""); set => SetString(N("FavoritesCSV"), value); }
-    public string PlaylistCsv { get => GetString(N("PlayList"), ""); set => SetString(N("PlayList"), value); }
+    public string UserListsJson { get => GetString(ScopeKey("UserLists"), ""); set => SetString(ScopeKey("UserLists"), value); }
+    public string FavoritesCsv { get => GetString(ScopeKey("FavoritesCSV"), ""); set => SetString(ScopeKey("FavoritesCSV"), value); }
+    public string PlaylistCsv { get => GetString(ScopeKey("PlayList"), ""); set => SetString(ScopeKey("PlayList"), value); }
 
     // ------------------------------------------ per-hymn harmonization version
 
     public string GetHymnVersion(string numeroHimno)
-        => GetString(N("HymnVersion") + numeroHimno, "");
+        => GetString(ScopeKey("HymnVersion") + numeroHimno, "");
 
     public void SetHymnVersion(string numeroHimno, string version)
-        => SetString(N("HymnVersion") + numeroHimno, version);
+        => SetString(ScopeKey("HymnVersion") + numeroHimno, version);
 
     /// <summary>Stored version, defaulted/repaired against the hymn's real
     /// versions if missing or stale (see <see cref="Himno.ValidVersion"/>).</summary>
@@ -196,19 +196,19 @@ public sealed class AppSettings
         {
             // The setter stores any string, so validation lives here. With "en", the stored value
             // is ignored entirely.
-            var v = GetStringOrNull(L("DefaultAudioType"));
+            var v = GetStringOrNull(LanguageKey("DefaultAudioType"));
             // English always reads as Instrumental; otherwise an unknown value
             // falls back to Cantado.
             return v is "Cantado" or "Instrumental" ? Language == "en" ? "Instrumental" : v
                                                     : Language == "en" ? "Instrumental" : "Cantado";
         }
-        set => SetString(L("DefaultAudioType"), value);
+        set => SetString(LanguageKey("DefaultAudioType"), value);
     }
 
     public string DefaultPlayMode
     {
-        get { var v = GetString(L("DefaultPlayMode"), "Single"); return v is "Single" or "Random" or "Sequential" ? v : "Single"; }
-        set => SetString(L("DefaultPlayMode"), value);
+        get { var v = GetString(LanguageKey("DefaultPlayMode"), "Single"); return v is "Single" or "Random" or "Sequential" ? v : "Single"; }
+        set => SetString(LanguageKey("DefaultPlayMode"), value);
     }
 
     public bool DownloadAudioOnPlay { get => GetBool("DownloadOnPlay", true); set => SetBool("DownloadOnPlay", value); }
@@ -220,7 +220,7 @@ public sealed class AppSettings
     {
         // The checks run in order. A stored "EHD" for Cantado becomes "HQ". "LQ" for English
         // Instrumental becomes "HQ". Garbage becomes "HQ".
-        var v = GetString(L(Globals.QualityPrefFor(type)), "HQ");
+        var v = GetString(LanguageKey(Globals.QualityPrefFor(type)), "HQ");
         if (v is not ("LQ" or "MQ" or "HQ" or "EHD")) v = "HQ";
         if (v == "EHD" && type != "NotesImgs") v = "HQ";
         if (Language == "en" && type == "Instrumental" && v == "LQ") v = "HQ";
@@ -229,13 +229,13 @@ public sealed class AppSettings
         return Donor.EffectiveQuality(type, v, Language, IsDonor);
     }
 
-    public void SetQuality(string type, string quality) => SetString(L(Globals.QualityPrefFor(type)), quality);
+    public void SetQuality(string type, string quality) => SetString(LanguageKey(Globals.QualityPrefFor(type)), quality);
 
     /// <summary>Storage root for a media type; empty means
     /// <see cref="DefaultDataDir"/>.</summary>
     public string GetStorageRoot(string type)
     {
-        var stored = GetString(L(Globals.StoragePrefFor(type)), "");
+        var stored = GetString(LanguageKey(Globals.StoragePrefFor(type)), "");
         // A whitespace-only path counts as unset.
         return string.IsNullOrWhiteSpace(stored) ? DefaultDataDir : stored;
     }
@@ -244,7 +244,7 @@ public sealed class AppSettings
     /// Passing null stores "", which reads back as DefaultDataDir.
     /// </summary>
     public void SetStorageRoot(string type, string? root) =>
-        SetString(L(Globals.StoragePrefFor(type)), root ?? "");
+        SetString(LanguageKey(Globals.StoragePrefFor(type)), root ?? "");
 
     // ------------------------------------------------------------------ theme
     // Light / Dark; default follows the system.
@@ -303,14 +303,14 @@ public sealed class AppSettings
     public bool KaraokeOn { get => GetBool("ActiveKareoke", true); set => SetBool("ActiveKareoke", value); }
 
     /// <summary>Opaque ARGB (0xAARRGGBB).</summary>
-    public uint KaraokeColor { get => GetColor(L("DefaultKareokeColor"), 0xFFFFFF00); set => SetColor(L("DefaultKareokeColor"), value); }
-    public uint TextColor { get => GetColor(L("DefaultTextColor"), 0xFFFFFFFF); set => SetColor(L("DefaultTextColor"), value); }
+    public uint KaraokeColor { get => GetColor(LanguageKey("DefaultKareokeColor"), 0xFFFFFF00); set => SetColor(LanguageKey("DefaultKareokeColor"), value); }
+    public uint TextColor { get => GetColor(LanguageKey("DefaultTextColor"), 0xFFFFFFFF); set => SetColor(LanguageKey("DefaultTextColor"), value); }
 
     /// <summary>Projection backdrop color (projector background fill).</summary>
-    public uint BackgroundColor { get => GetColor(L("DefaultBackgroundColor"), 0xFF000000); set => SetColor(L("DefaultBackgroundColor"), value); }
+    public uint BackgroundColor { get => GetColor(LanguageKey("DefaultBackgroundColor"), 0xFF000000); set => SetColor(LanguageKey("DefaultBackgroundColor"), value); }
 
     /// <summary>Border behind the lyric text (projector border fill).</summary>
-    public uint BorderColor { get => GetColor(L("DefaultBorderColor"), 0xFF000000); set => SetColor(L("DefaultBorderColor"), value); }
+    public uint BorderColor { get => GetColor(LanguageKey("DefaultBorderColor"), 0xFF000000); set => SetColor(LanguageKey("DefaultBorderColor"), value); }
 
     // Stored as an unsigned integer; a signed integer holding the same ARGB
     // bit-pattern is also accepted when reading.
@@ -336,21 +336,21 @@ public sealed class AppSettings
         {
             // The setter stores any string. Unknown values, and NotesImgs without sheet music, are
             // corrected only on read.
-            var v = GetString(L("DefaultHimnoType"), "MickeCastImgs");
+            var v = GetString(LanguageKey("DefaultHimnoType"), "MickeCastImgs");
             if (v is not ("MickeCastImgs" or "AlternateImgs" or "NotesImgs")) v = "MickeCastImgs";
             // Without sheet music for the language: fall back to MickeCast.
             if (v == "NotesImgs" && !PortugueseEdition.HasSheetMusic(Language)) v = "MickeCastImgs";
             // Without slides for the language, MickeCast is read but not persisted.
             return PortugueseEdition.HasSlides(Language) ? v : "MickeCastImgs";
         }
-        set => SetString(L("DefaultHimnoType"), value);
+        set => SetString(LanguageKey("DefaultHimnoType"), value);
     }
 
     /// <summary>Verse-change transition, e.g. SlideAnimationType (default).</summary>
     public string DefaultAnimation
     {
-        get => GetString(L("AnimationType"), "SlideAnimationType");
-        set => SetString(L("AnimationType"), value);
+        get => GetString(LanguageKey("AnimationType"), "SlideAnimationType");
+        set => SetString(LanguageKey("AnimationType"), value);
     }
 
     /// <summary>Read mode: Horizontal (default) or Vertical.</summary>
