@@ -88,8 +88,8 @@ public sealed class BackdropModel
         if (!_colorOfVerse.TryGetValue(verse, out var rgb))
         {
             // With six colors, the seventh new verse gets the first color again.
-            rgb = IsFirstVerse(verse) && _colorOfVerse.TryGetValue(_title, out var ownCycle)
-                ? ownCycle : _colors[_colorsUsed++ % _colors.Count];
+            rgb = IsFirstVerse(verse) && _colorOfVerse.TryGetValue(_title, out var cardPick)
+                ? cardPick : _colors[_colorsUsed++ % _colors.Count];
             _colorOfVerse[verse] = rgb;
         }
         return rgb;
@@ -116,8 +116,8 @@ public sealed class BackdropModel
             {
                 // With 4 pictures: the title gets 0 and the first verse reuses 0 without
                 // advancing. The next verses get 1, 2, 3 and then 0 again.
-                index = first && _pictureOfVerse.TryGetValue(_title, out var ownCycle)
-                    ? ownCycle : _picturesUsed++ % _pictureCount;
+                index = first && _pictureOfVerse.TryGetValue(_title, out var cardPick)
+                    ? cardPick : _picturesUsed++ % _pictureCount;
                 _pictureOfVerse[verse] = index;
             }
         }
