@@ -250,11 +250,11 @@ public partial class TextViewer : UserControl, IHymnViewer
         // Runs before any rendering, because RenderUnit and the chips read _layout.
         SyncLayout();
 
-        SolidColorBrush textBrush = ColorUtil.Brush((uint)_settings.TextColor);
+        SolidColorBrush textBrush = ColorUtil.Brush(_settings.TextColor);
         int size = _settings.TextSize;
         System.Windows.Media.Effects.Effect? shadow = _settings.ActiveTextShadow
             ? new DropShadowEffect { BlurRadius = 12, ShadowDepth = 6, Direction = 315,
-                Color = ColorUtil.FromArgb((uint)_settings.BorderColor), Opacity = 1 }
+                Color = ColorUtil.FromArgb(_settings.BorderColor), Opacity = 1 }
             : null;
         foreach (WordsLayer layer in Layers)
         {
@@ -290,7 +290,7 @@ public partial class TextViewer : UserControl, IHymnViewer
         else
         {
             HideBackdrop();
-            BackgroundLayer.Background = ColorUtil.Brush((uint)_settings.BackgroundColor);
+            BackgroundLayer.Background = ColorUtil.Brush(_settings.BackgroundColor);
         }
 
         PlayModeButton.Content = _playMode switch { "Random" => "\uE8B1", "Sequential" => "\uE8EE", _ => "\uE8ED" }; // Shuffle/RepeatAll/RepeatOne
@@ -476,7 +476,7 @@ public partial class TextViewer : UserControl, IHymnViewer
         if (!_showingBackdrop) return;
         _veilPercent = _settings.BackdropVeil;
         // Only the colour is taken here. The picture is chosen in OnBackdropVerse.
-        _veilRgb = _backdrop.OnVerse(VerseKey(), _settings.BackdropPerVerse, _settings.BackdropColors).Item2;
+        _veilRgb = _backdrop.OnVerse(VerseKey(), _settings.BackdropPerVerse, _settings.BackdropColors).WashRgb;
         PaintVeil(animate: false);
         if (_settings.BackdropDrift) StartDrift();
         else StopDrift();
@@ -535,7 +535,7 @@ public partial class TextViewer : UserControl, IHymnViewer
         // The base value is set to the target as well, so the picture stays at that opacity once
         // the animation is cleared.
         BackgroundImageNext.Opacity = opacity;
-        var fade = new DoubleAnimation(from, opacity, TimeSpan.FromSeconds(1.4))
+        var fade = new DoubleAnimation(from, opacity, TimeSpan.FromSeconds(BackdropModel.CrossfadeSeconds))
         {
             FillBehavior = FillBehavior.HoldEnd
         };
@@ -557,7 +557,7 @@ public partial class TextViewer : UserControl, IHymnViewer
         _veilBrush.Color = target;
         if (animate && current != target)
             _veilBrush.BeginAnimation(SolidColorBrush.ColorProperty,
-                new ColorAnimation(current, target, TimeSpan.FromSeconds(0.9)) { FillBehavior = FillBehavior.HoldEnd });
+                new ColorAnimation(current, target, TimeSpan.FromSeconds(BackdropModel.ColorFadeSeconds)) { FillBehavior = FillBehavior.HoldEnd });
     }
 
     /// <summary>A slow zoom and pan of the backdrop: 22-second cycles, scale 1.06↔1.18 and a pan of
@@ -568,7 +568,7 @@ public partial class TextViewer : UserControl, IHymnViewer
         // restarting would jump the cycle back to its beginning.
         if (_drifting) return;
         _drifting = true;
-        TimeSpan duration = TimeSpan.FromSeconds(22);
+        TimeSpan duration = TimeSpan.FromSeconds(BackdropModel.DriftSeconds);
         DoubleAnimation Cycle(double from, double to) =>
             new DoubleAnimation(from, to, duration) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever };
         // The pan is 1.2 % of the width with a floor of 8 px. Before layout the width is taken as
@@ -657,7 +657,7 @@ public partial class TextViewer : UserControl, IHymnViewer
 
     // ---------------- karaoke ----------------
 
-    private Brush GuideBrush => ColorUtil.Brush((uint)_settings.KaraokeColor);
+    private Brush GuideBrush => ColorUtil.Brush(_settings.KaraokeColor);
 
     /// <summary>The stanza on the screen (what its chip means), or -1 on the title view.</summary>
     private int CurrentStanza => _layout.StanzaOf(_currentUnit);
@@ -1632,7 +1632,7 @@ public partial class TextViewer : UserControl, IHymnViewer
                 ? (int)Math.Round(_front.Text.FontSize) : _settings.TextSize;
             // With fitting on, steps start from the size actually shown. The result is kept within
             // the slider's range of 20 to 150.
-            ApplyTextSize(Math.Clamp(current + (e.Delta > 0 ? 2 : -2), 20, 150));
+            ApplyTextSize(Math.Clamp(current + (e.Delta > 0 ? 2 : -2), Globals.MinTextSize, Globals.MaxTextSize));
             e.Handled = true;
         }
         else if (_horizontalReadMode && !IsOverSideMenu(e))
@@ -1886,10 +1886,10 @@ public partial class TextViewer : UserControl, IHymnViewer
             return probe.DesiredSize.Height <= height && LongestWordWidth(text, typeface, pixelsPerDip) * size <= width;
         }
         // Searches the sizes from 150 down to 8 for one at which every slide fits.
-        double size = TextFit.HymnSize(_layout.Texts, 150, 8, Fits);
+        double size = TextFit.HymnSize(_layout.Texts, Globals.MaxTextSize, TextFit.MinSize, Fits);
         // The adapted mode also fits the whole stanzas and takes the larger size.
         if (_layout.Adapted)
-            size = Math.Max(size, TextFit.HymnSize(_hymn.Estrofas, 150, 8, Fits));
+            size = Math.Max(size, TextFit.HymnSize(_hymn.Estrofas, Globals.MaxTextSize, TextFit.MinSize, Fits));
         // In adapted mode a stanza that is split still counts as fitting if the whole stanza fits,
         // so the larger of the two sizes is kept.
         _fitSizes[key] = size;
