@@ -1002,7 +1002,6 @@ public partial class TextViewer : UserControl, IHymnViewer
         {
             // With the automatic advance the slide follows the hymn; otherwise karaoke keeps its slide.
             int target = _settings.AutomaticSlideOn ? _layout.UnitAt(_engine, ms) : _currentUnit;
-            if (_settings.AutomaticSlideOn && _currentUnit < 0) target = _layout.UnitAt(_engine, ms);
             if (target != _currentUnit)
             {
                 // _lastWord is set before ShowUnit, so the new slide is drawn with the current
@@ -1466,12 +1465,12 @@ public partial class TextViewer : UserControl, IHymnViewer
 
     private async void DownloadAloneButton_Click(object sender, RoutedEventArgs e)
     {
-        string alreadyHere = Strings.T(_files.IsDownloaded(_hymn, _audioType, null) ? "redownload_msj" : "download_alone_msj");
-        if (!WindowExtensions.Confirm(HostWindow, Strings.T("acci_n_requerida"), alreadyHere)) return;
+        string question = Strings.T(_files.IsDownloaded(_hymn, _audioType, null) ? "redownload_msj" : "download_alone_msj");
+        if (!WindowExtensions.Confirm(HostWindow, Strings.T("acci_n_requerida"), question)) return;
 
-        string irAudio = _settings.GetQuality(_audioType);
+        string quality = _settings.GetQuality(_audioType);
         string version = _files.VersionOf(_hymn);
-        string audioUrl = ServerPaths.AudioDownloadUrl(_settings.Language, _audioType, irAudio, _hymn, version);
+        string audioUrl = ServerPaths.AudioDownloadUrl(_settings.Language, _audioType, quality, _hymn, version);
         string path = _files.AudioPath(_hymn, _audioType, version);
         if (_player.IsPlayingHymn(_hymn)) // the file is going to be overwritten
         {
