@@ -11,7 +11,7 @@ public partial class AboutPage : AppPage
     {
         InitializeComponent();
         Logo.Source = Pictures.FromFile(System.IO.Path.Combine(AppContext.BaseDirectory, "Resources", "ic_launcher.png"), 144);
-        VersionText.Text = Strings.T("about_text_2") + " 1.0.3 (Windows)";
+        VersionText.Text = Strings.T("about_text_2") + $" {Globals.AppVersion} (Windows)";
         ShowUpdate(UpdateService.Coordinator.State);
         UpdateService.Coordinator.StateChanged += OnUpdateState;
         // The coordinator is static and outlives this page, so the handler is detached on close to
@@ -72,7 +72,7 @@ public partial class AboutPage : AppPage
     private void Support_Click(object sender, RoutedEventArgs e)
     {
         // The whole body is escaped once, so its newlines reach the mail client as %0A.
-        var body = Uri.EscapeDataString($"Windows {Environment.OSVersion.Version} - 1.0.3\n\n" + Strings.T("support_mail_body") + "\n");
+        var body = Uri.EscapeDataString($"Windows {Environment.OSVersion.Version} - {Globals.AppVersion}\n\n" + Strings.T("support_mail_body") + "\n");
         WindowExtensions.OpenExternal($"mailto:soporte@publisher.example?subject={Uri.EscapeDataString(Strings.T("support_email_title"))}&body={body}");
     }
 }
