@@ -158,7 +158,7 @@ public sealed class AudioPlayer
     {
         var keep = AppServices.Settings.DownloadAudioOnPlay && !string.IsNullOrEmpty(track.ExpectedLocalPath);
         var path = keep
-            ? track.ExpectedLocalPath!
+            ? track.ExpectedLocalPath
             : Path.Combine(Path.GetTempPath(), "FenneVia", "stream",
                 new Uri(track.RemoteUrl!).AbsolutePath.TrimStart('/').Replace('/', '-'));
         // An existing file is reused without downloading.
